@@ -167,7 +167,7 @@ namespace MatchmakingClient {
 
         public void RequestCancel() {
             // Takes no parameters and is addressed to the peer's CurrentServer.
-            peer.OpCustom((byte)QuickGameOpCode.RequestCancel, null, true, server: peer.CurrentServer);
+            peer.OpCustom((byte)QuickGameOpCode.RequestCancel, null, true, newServer: peer.CurrentServer);
         }
 
         /// <summary>
