@@ -95,10 +95,6 @@ namespace ExitGames.Client.Photon
                 value = Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType()));
             }
             byte tag = value == null ? (byte)0 : Tag(value.GetType());
-            if (value != null && tag == 0)
-            {
-                throw new ArgumentException("Type not supported: " + value.GetType());
-            }
             writer.Write(tag);
             if (tag == 1) writer.Write((byte)value);
             else if (tag == 2) writer.Write((int)value);
