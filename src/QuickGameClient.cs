@@ -46,12 +46,15 @@ namespace MatchmakingClient {
             remove { peer.OnDebugReturnEvent -= value; }
         }
 
+        protected static readonly object instanceLock = new object();
         public static QuickGameClient Instance {
             get {
-                if (_instance == null) {
-                    _instance = new QuickGameClient();
+                lock (instanceLock) {
+                    if (_instance == null) {
+                        _instance = new QuickGameClient();
+                    }
+                    return _instance;
                 }
-                return _instance;
             }
         }
         public bool IsServiceNeeded {

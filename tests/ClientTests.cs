@@ -1,6 +1,5 @@
 /*
- * Tests of QuickGameClient's jobs, each driven through the client as a game uses it, against the
- * matchmaking server stand-in started for each test.
+ * QuickGameClient's jobs, driven as a game drives them, against a matchmaking server stand-in.
  */
 using System;
 using System.Collections.Generic;
@@ -45,22 +44,22 @@ public class ClientTests : IDisposable
         Assert.True(condition());
     }
 
-    private static List<string> Log(QuickGameClient client)
+    private static QuickGameClient LoggedClient(out List<string> log)
     {
-        List<string> log = new List<string>();
-        client.OnRequestReturn += (operation, code, gameId, address) => log.Add(operation + " " + code + " " + gameId + " " + address);
-        client.OnStatusUpdate += (code, seconds) => log.Add(code + " " + seconds);
-        client.OnRoomFound += (code, room) => log.Add(code + " " + room.mapName + " " + string.Join(",", room.players.Select(p => p.name)));
-        client.OnDebugReturn += (level, message) => log.Add(message);
-        return log;
+        QuickGameClient client = new QuickGameClient();
+        List<string> entries = log = new List<string>();
+        client.OnRequestReturn += (operation, code, gameId, address) => entries.Add(operation + " " + code + " " + gameId + " " + address);
+        client.OnStatusUpdate += (code, seconds) => entries.Add(code + " " + seconds);
+        client.OnRoomFound += (code, room) => entries.Add(code + " " + room.mapName + " " + string.Join(",", room.players.Select(p => p.name)));
+        client.OnDebugReturn += (level, message) => entries.Add(message);
+        return client;
     }
 
     [Fact]
     public void RequestRoomWithNoServerReportsErrorAndSleeps()
     {
         QuickGameClient.serverAddress = nobodyListens;
-        QuickGameClient client = new QuickGameClient();
-        List<string> log = Log(client);
+        QuickGameClient client = LoggedClient(out List<string> log);
         client.RequestRoom(ann, "map", RoomTag.Default);
         ServiceUntil(() => log.Contains("Going to sleep.."), client);
         Assert.Contains("ServerError 0", log);
@@ -69,8 +68,7 @@ public class ClientTests : IDisposable
     [Fact]
     public void RequestRoomForPartyFindsRoom()
     {
-        QuickGameClient client = new QuickGameClient();
-        List<string> log = Log(client);
+        QuickGameClient client = LoggedClient(out List<string> log);
         RoomData found = null;
         client.OnRoomFound += (code, room) => found = room;
         client.RequestRoom(ann, new List<PlayerData> { ann, bob }, "party", RoomTag.Default);
@@ -80,14 +78,23 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
+    public void BackgroundThreadServicesSharedInstance()
+    {
+        QuickGameClient.startBackgroundThread = true;
+        QuickGameClient client = QuickGameClient.Instance;
+        QuickGameClient.startBackgroundThread = false;
+        RoomData found = null;
+        client.OnRoomFound += (code, room) => found = room;
+        client.RequestRoom(ann, new List<PlayerData> { ann, bob }, "thread", RoomTag.Default);
+        Assert.True(SpinWait.SpinUntil(() => found != null, TimeSpan.FromSeconds(5)));
+    }
+
+    [Fact]
     public void WaitingClientIsMatchedWithNextButNotWithCancelled()
     {
-        QuickGameClient first = new QuickGameClient();
-        QuickGameClient second = new QuickGameClient();
-        QuickGameClient cancelled = new QuickGameClient();
-        List<string> firstLog = Log(first);
-        List<string> secondLog = Log(second);
-        List<string> cancelledLog = Log(cancelled);
+        QuickGameClient first = LoggedClient(out List<string> firstLog);
+        QuickGameClient second = LoggedClient(out List<string> secondLog);
+        QuickGameClient cancelled = LoggedClient(out List<string> cancelledLog);
         cancelled.RequestRoom(bob, "wait", RoomTag.Default);
         ServiceUntil(() => cancelled.Region != null, cancelled);
         cancelled.RequestCancel();
@@ -102,8 +109,7 @@ public class ClientTests : IDisposable
     public void PartyMemberOnOtherServerGetsLeadersRoomAndUnknownPartyFails()
     {
         QuickGameClient leader = new QuickGameClient();
-        QuickGameClient member = new QuickGameClient();
-        List<string> memberLog = Log(member);
+        QuickGameClient member = LoggedClient(out List<string> memberLog);
         string partyId = null;
         leader.OnRequestReturn += (operation, code, gameId, address) => partyId = gameId;
         leader.JoinParty(ann);
@@ -121,8 +127,7 @@ public class ClientTests : IDisposable
     [Fact]
     public void DevRoomStartsWithDevPlayersToStart()
     {
-        QuickGameClient client = new QuickGameClient();
-        List<string> log = Log(client);
+        QuickGameClient client = LoggedClient(out List<string> log);
         client.SetDevParams(2);
         client.RequestDevRoom(ann, "dev", RoomTag.Default);
         ServiceUntil(() => log.Contains("Waiting 1"), client);
@@ -134,10 +139,8 @@ public class ClientTests : IDisposable
     [Fact]
     public void DisconnectedClientSleepsAndIsNotMatched()
     {
-        QuickGameClient gone = new QuickGameClient();
-        QuickGameClient later = new QuickGameClient();
-        List<string> goneLog = Log(gone);
-        List<string> laterLog = Log(later);
+        QuickGameClient gone = LoggedClient(out List<string> goneLog);
+        QuickGameClient later = LoggedClient(out List<string> laterLog);
         gone.RequestRoom(ann, "gone", RoomTag.Default);
         ServiceUntil(() => gone.Region != null, gone);
         gone.Disconnect();
@@ -150,8 +153,7 @@ public class ClientTests : IDisposable
     [Fact]
     public void ServerStopReportsErrorAndClientConnectsAgain()
     {
-        QuickGameClient client = new QuickGameClient();
-        List<string> log = Log(client);
+        QuickGameClient client = LoggedClient(out List<string> log);
         client.RequestRoom(ann, "stop", RoomTag.Default);
         ServiceUntil(() => client.Region != null, client);
         server.Stop();

@@ -41,9 +41,7 @@ namespace ExitGames.Client.Photon
     public delegate byte[] SerializeMethod(object customObject);
     public delegate object DeserializeMethod(byte[] serializedCustomObject);
 
-    /// <summary>
-    /// One datagram. Values are tagged: 0 null, 4 array (element tag, length, values), else the key of types.
-    /// </summary>
+    // One datagram. A value is tagged 0 for null, 4 for an array (element tag, length, values), else by its key in types.
     public class Message
     {
         internal static readonly Dictionary<byte, Type> types = new Dictionary<byte, Type> { { 1, typeof(byte) }, { 2, typeof(int) }, { 3, typeof(string) } };
@@ -157,14 +155,11 @@ namespace ExitGames.Client.Photon
 
         public static bool RegisterType(Type customType, byte code, SerializeMethod serializeMethod, DeserializeMethod constructor)
         {
-            lock (Message.types)
-            {
-                if (Message.types.ContainsValue(customType)) return false;
-                Message.types[code] = customType;
-                Message.serializers[code] = serializeMethod;
-                Message.deserializers[code] = constructor;
-                return true;
-            }
+            if (Message.types.ContainsValue(customType)) return false;
+            Message.types[code] = customType;
+            Message.serializers[code] = serializeMethod;
+            Message.deserializers[code] = constructor;
+            return true;
         }
 
         public bool Connect(string serverAddress, string applicationName)
@@ -177,13 +172,12 @@ namespace ExitGames.Client.Photon
             try
             {
                 socket.Connect(hostAndPort[0], int.Parse(hostAndPort[1]));
+                Send(new Message { kind = MessageKind.Connect, parameters = { { 0, applicationName } } });
             }
             catch (SocketException e)
             {
                 Fail(e.Message);
-                return false;
             }
-            Send(new Message { kind = MessageKind.Connect, parameters = { { 0, applicationName } } });
             return true;
         }
 
@@ -205,43 +199,38 @@ namespace ExitGames.Client.Photon
             }
         }
 
-        /// <summary>
-        /// Sends what is queued, reads every datagram waiting, then makes the callbacks, on this thread.
-        /// </summary>
         public void Service()
         {
             SendOutgoingCommands();
             while (socket != null && (socket.Client.Poll(0, SelectMode.SelectRead) || socket.Client.Poll(0, SelectMode.SelectError)))
             {
-                Message message;
                 try
                 {
                     IPEndPoint from = null;
-                    message = Message.FromBytes(socket.Receive(ref from));
+                    Message message = Message.FromBytes(socket.Receive(ref from));
+                    if (message.kind == MessageKind.Accept && PeerState == PeerStateValue.Connecting)
+                    {
+                        PeerState = PeerStateValue.Connected;
+                        Report(StatusCode.Connect);
+                    }
+                    else if (message.kind == MessageKind.Disconnect)
+                    {
+                        Disconnect();
+                    }
+                    else if (message.kind == MessageKind.Response)
+                    {
+                        OperationResponse response = new OperationResponse { OperationCode = message.code, ReturnCode = message.returnCode, Parameters = message.parameters };
+                        callbacks.Enqueue(() => listener.OnOperationResponse(response));
+                    }
+                    else if (message.kind == MessageKind.Event)
+                    {
+                        EventData eventData = new EventData { Code = message.code, Parameters = message.parameters };
+                        callbacks.Enqueue(() => listener.OnEvent(eventData));
+                    }
                 }
                 catch (SocketException e)
                 {
                     Fail(e.Message);
-                    break;
-                }
-                if (message.kind == MessageKind.Accept && PeerState == PeerStateValue.Connecting)
-                {
-                    PeerState = PeerStateValue.Connected;
-                    Report(StatusCode.Connect);
-                }
-                else if (message.kind == MessageKind.Disconnect)
-                {
-                    Disconnect();
-                }
-                else if (message.kind == MessageKind.Response)
-                {
-                    OperationResponse response = new OperationResponse { OperationCode = message.code, ReturnCode = message.returnCode, Parameters = message.parameters };
-                    callbacks.Enqueue(() => listener.OnOperationResponse(response));
-                }
-                else if (message.kind == MessageKind.Event)
-                {
-                    EventData eventData = new EventData { Code = message.code, Parameters = message.parameters };
-                    callbacks.Enqueue(() => listener.OnEvent(eventData));
                 }
             }
             if (PeerState == PeerStateValue.Connecting && DateTime.Now - connectStarted > TimeSpan.FromSeconds(5))
