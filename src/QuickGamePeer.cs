@@ -15,7 +15,7 @@ namespace MatchmakingClient
         internal bool shouldReconnect;
         internal bool isServiceNeeded;
         private float disconnectAfter;
-        private float lastRequestTime;
+        private double lastRequestTime;
 
         private string tempServerAddress;
 
@@ -243,13 +243,17 @@ namespace MatchmakingClient
                 }
             }
             peer.Service();
+            if (OnUpdate != null)
+            {
+                OnUpdate();
+            }
         }
 
-        private float CurrentTime
+        private double CurrentTime
         {
             get
             {
-                return (float)(DateTime.Now - new DateTime(2014, 1, 1)).TotalSeconds;
+                return (DateTime.Now - new DateTime(2014, 1, 1)).TotalSeconds;
             }
         }
 

@@ -1,7 +1,6 @@
 /*
- * The matchmaking codes and records that client and server share. A response carries the code of
- * the request it answers, so QuickGameOpCode and QuickgameOperationCodes share numbers. RoomData and
- * PlayerData travel as custom types through their Serialize and Deserialize methods.
+ * Codes and records that client and server share. A response carries the code of the request it
+ * answers, so the two op-code enums share numbers.
  */
 using System.IO;
 using System.Linq;
@@ -61,9 +60,9 @@ namespace QuickgameData
             RoomData room = (RoomData)customObject;
             MemoryStream stream = new MemoryStream();
             BinaryWriter writer = new BinaryWriter(stream);
-            writer.Write(room.gameId ?? "");
-            writer.Write(room.serverAddress ?? "");
-            writer.Write(room.mapName ?? "");
+            writer.Write(room.gameId);
+            writer.Write(room.serverAddress);
+            writer.Write(room.mapName);
             writer.Write(room.players.Length);
             foreach (PlayerData player in room.players)
             {

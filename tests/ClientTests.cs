@@ -70,9 +70,12 @@ public class ClientTests : IDisposable
     {
         QuickGameClient client = LoggedClient(out List<string> log);
         RoomData found = null;
+        int updates = 0;
         client.OnRoomFound += (code, room) => found = room;
+        client.peer.OnUpdate = () => updates++;
         client.RequestRoom(ann, new List<PlayerData> { ann, bob }, "party", RoomTag.Default);
         ServiceUntil(() => log.Contains("GameFound party Ann,Bob"), client);
+        Assert.True(updates > 0);
         Assert.Contains("MatchmakingCreateRoom Ok " + found.gameId + " " + server.address, log);
         Assert.Equal(server.address, client.Region);
     }
@@ -160,5 +163,22 @@ public class ClientTests : IDisposable
         ServiceUntil(() => log.Contains("ServerError 0"), client);
         server = new MatchmakingServer(int.Parse(server.address.Split(':')[1]), 2);
         ServiceUntil(() => client.peer.peer.PeerState == PeerStateValue.Connected, client);
+    }
+
+    [Fact]
+    public void ClientSleepsFortySecondsAfterRoomFound()
+    {
+        QuickGameClient client = LoggedClient(out List<string> log);
+        client.RequestRoom(ann, new List<PlayerData> { ann, bob }, "idle", RoomTag.Default);
+        ServiceUntil(() => log.Contains("GameFound idle Ann,Bob"), client);
+        Stopwatch watch = Stopwatch.StartNew();
+        while (!log.Contains("Going to sleep.."))
+        {
+            Assert.InRange(watch.Elapsed.TotalSeconds, 0, 45);
+            client.Service();
+            Thread.Sleep(10);
+        }
+        Assert.True(watch.Elapsed.TotalSeconds > 35);
+        Assert.False(client.IsServiceNeeded);
     }
 }

@@ -1,7 +1,6 @@
 /*
- * Plain stand-in for the matchmaking server, a game's server that is not rebuilt here: it puts the
- * parties that ask for the same branch, map and tag into one room and tells them when it is full.
- * Run: dotnet run --project stubs/MatchmakingServer -- [port] [playersPerRoom]
+ * Plain stand-in for the matchmaking server, a game's server: parties asking for the same branch,
+ * map and tag share a room. Run: dotnet run --project stubs/MatchmakingServer -- [port] [playersPerRoom]
  */
 using System;
 using System.Collections.Generic;
@@ -129,9 +128,16 @@ public class MatchmakingServer
                 response.parameters[111] = room.gameId;
                 response.parameters[112] = address;
                 Send(client, response);
-                if (room.clients.Sum(c => c.party.Length) >= room.size)
+                if (room.clients.Sum(c => c.party.Length) < room.size) return;
+                openRooms.Remove(room.key);
+                RoomData roomData = new RoomData { gameId = room.gameId, serverAddress = address, mapName = room.mapName, players = room.clients.SelectMany(c => c.party).ToArray() };
+                foreach (Client found in clients.Values.Where(c => room.clients.Any(r => r == c || c.partyId != null && r.partyId == c.partyId)))
                 {
-                    Close(room);
+                    Send(found, new Message { kind = MessageKind.Event, code = (byte)QuickgameEvents.RoomFoundEvent, parameters = { { 0, (byte)QuickgameStatus.GameFound }, { 1, roomData } } });
+                }
+                foreach (Client found in room.clients)
+                {
+                    found.room = null;
                 }
                 return;
             case QuickGameOpCode.SetDevParams:
@@ -153,20 +159,6 @@ public class MatchmakingServer
                 break;
         }
         Send(client, response);
-    }
-
-    private void Close(Room room)
-    {
-        openRooms.Remove(room.key);
-        RoomData roomData = new RoomData { gameId = room.gameId, serverAddress = address, mapName = room.mapName, players = room.clients.SelectMany(c => c.party).ToArray() };
-        foreach (Client client in clients.Values.Where(c => room.clients.Any(r => r == c || c.partyId != null && r.partyId == c.partyId)))
-        {
-            Send(client, new Message { kind = MessageKind.Event, code = (byte)QuickgameEvents.RoomFoundEvent, parameters = { { 0, (byte)QuickgameStatus.GameFound }, { 1, roomData } } });
-        }
-        foreach (Client client in room.clients)
-        {
-            client.room = null;
-        }
     }
 
     private static object Get(Message message, QuickGameOpParameterCode code)

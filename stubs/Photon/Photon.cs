@@ -41,7 +41,7 @@ namespace ExitGames.Client.Photon
     public delegate byte[] SerializeMethod(object customObject);
     public delegate object DeserializeMethod(byte[] serializedCustomObject);
 
-    // One datagram. A value is tagged 0 for null, 4 for an array (element tag, length, values), else by its key in types.
+    // One datagram. A value is tagged 0 for null, 4 for an array, else by its key in types.
     public class Message
     {
         internal static readonly Dictionary<byte, Type> types = new Dictionary<byte, Type> { { 1, typeof(byte) }, { 2, typeof(int) }, { 3, typeof(string) } };
@@ -75,8 +75,7 @@ namespace ExitGames.Client.Photon
             Message message = new Message { kind = (MessageKind)reader.ReadByte(), code = reader.ReadByte(), returnCode = reader.ReadInt16() };
             for (int count = reader.ReadByte(); count > 0; count--)
             {
-                byte key = reader.ReadByte();
-                message.parameters[key] = ReadValue(reader);
+                message.parameters.Add(reader.ReadByte(), ReadValue(reader));
             }
             return message;
         }
@@ -88,10 +87,7 @@ namespace ExitGames.Client.Photon
 
         private static void WriteValue(BinaryWriter writer, object value)
         {
-            if (value is Enum)
-            {
-                value = Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType()));
-            }
+            if (value is Enum) value = Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType()));
             byte tag = value == null ? (byte)0 : Tag(value.GetType());
             writer.Write(tag);
             if (tag == 1) writer.Write((byte)value);
@@ -202,7 +198,7 @@ namespace ExitGames.Client.Photon
         public void Service()
         {
             SendOutgoingCommands();
-            while (socket != null && (socket.Client.Poll(0, SelectMode.SelectRead) || socket.Client.Poll(0, SelectMode.SelectError)))
+            while (socket != null && (socket.Available > 0 || socket.Client.Poll(0, SelectMode.SelectError)))
             {
                 try
                 {
@@ -213,19 +209,14 @@ namespace ExitGames.Client.Photon
                         PeerState = PeerStateValue.Connected;
                         Report(StatusCode.Connect);
                     }
-                    else if (message.kind == MessageKind.Disconnect)
-                    {
-                        Disconnect();
-                    }
+                    else if (message.kind == MessageKind.Disconnect) Disconnect();
                     else if (message.kind == MessageKind.Response)
                     {
-                        OperationResponse response = new OperationResponse { OperationCode = message.code, ReturnCode = message.returnCode, Parameters = message.parameters };
-                        callbacks.Enqueue(() => listener.OnOperationResponse(response));
+                        callbacks.Enqueue(() => listener.OnOperationResponse(new OperationResponse { OperationCode = message.code, ReturnCode = message.returnCode, Parameters = message.parameters }));
                     }
                     else if (message.kind == MessageKind.Event)
                     {
-                        EventData eventData = new EventData { Code = message.code, Parameters = message.parameters };
-                        callbacks.Enqueue(() => listener.OnEvent(eventData));
+                        callbacks.Enqueue(() => listener.OnEvent(new EventData { Code = message.code, Parameters = message.parameters }));
                     }
                 }
                 catch (SocketException e)
