@@ -174,11 +174,11 @@ namespace MatchmakingClient {
         }
 
         /// <summary>
-        /// The cancel goes to the peer while it is still connected, before Disconnect closes the
-        /// link.
+        /// A service pass sends the cancel while still connected, before Disconnect closes the link.
         /// </summary>
         public void Disconnect() {
             RequestCancel();
+            peer.Service();
             peer.Disconnect();
         }
     }

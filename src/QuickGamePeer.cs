@@ -113,7 +113,10 @@ namespace MatchmakingClient
             switch (statusCode)
             {
                 case StatusCode.ExceptionOnConnect:
-                    this.queue.Clear();
+                    lock (queue)
+                    {
+                        this.queue.Clear();
+                    }
                     Disable();
                     if (OnStatusUpdate != null)
                     {
@@ -187,10 +190,13 @@ namespace MatchmakingClient
             }
 
 
-            queue.Enqueue(delegate
+            lock (queue)
             {
-                peer.OpCustom(operationRequest, data, reliable);
-            });
+                queue.Enqueue(delegate
+                {
+                    peer.OpCustom(operationRequest, data, reliable);
+                });
+            }
 
             Enable();
         }
@@ -227,11 +233,14 @@ namespace MatchmakingClient
 
         public void Service()
         {
-            if (peer.PeerState == PeerStateValue.Connected)
+            lock (queue)
             {
-                while (queue.Count > 0)
+                if (peer.PeerState == PeerStateValue.Connected)
                 {
-                    queue.Dequeue()();
+                    while (queue.Count > 0)
+                    {
+                        queue.Dequeue()();
+                    }
                 }
             }
 
