@@ -36,8 +36,8 @@ namespace MatchmakingClient
 
             try
             {
-                PhotonPeer.RegisterType(typeof(RoomData), (byte)101, RoomData.Serialize, RoomData.Deserialize);
-                PhotonPeer.RegisterType(typeof(PlayerData), (byte)102, PlayerData.Serialize, PlayerData.Deserialize);
+                PhotonPeer.RegisterType(typeof(RoomData), 101, RoomData.Serialize, RoomData.Deserialize);
+                PhotonPeer.RegisterType(typeof(PlayerData), 102, PlayerData.Serialize, PlayerData.Deserialize);
             }
             catch (Exception)
             {
@@ -74,8 +74,8 @@ namespace MatchmakingClient
                     try
                     {
                         CheckDisable(status);
-                        string returnedGameId = (string)operationResponse.Parameters[(byte)111];
-                        string returnedServerAddress = (string)operationResponse.Parameters[(byte)112];
+                        string returnedGameId = (string)operationResponse.Parameters[111];
+                        string returnedServerAddress = (string)operationResponse.Parameters[112];
                         client._region = returnedServerAddress;
                         if (OnRequestReturn != null)
                         {
@@ -151,8 +151,8 @@ namespace MatchmakingClient
             switch (eventData.Code)
             {
                 case (byte)QuickgameEvents.WaitEvent:
-                    QuickgameStatus status = (QuickgameStatus)(byte)eventData.Parameters[(byte)0];
-                    int waitTimeInSeconds = (int)eventData.Parameters[(byte)1];
+                    QuickgameStatus status = (QuickgameStatus)(byte)eventData.Parameters[0];
+                    int waitTimeInSeconds = (int)eventData.Parameters[1];
                     DebugReturn(DebugLevel.ALL, "Wait event recieved");
                     if (OnStatusUpdate != null)
                     {
@@ -161,8 +161,8 @@ namespace MatchmakingClient
                     break;
 
                 case (byte)QuickgameEvents.RoomFoundEvent:
-                    status = (QuickgameStatus)(byte)eventData.Parameters[(byte)0];
-                    RoomData room = (RoomData)eventData.Parameters[(byte)1];
+                    status = (QuickgameStatus)(byte)eventData.Parameters[0];
+                    RoomData room = (RoomData)eventData.Parameters[1];
                     DebugReturn(DebugLevel.ALL, "RoomFound event recieved");
                     DebugReturn(DebugLevel.ALL, room!=null?room.ToString():"room = null");
                     if (OnRoomFound != null)

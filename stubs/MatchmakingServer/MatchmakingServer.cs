@@ -51,8 +51,8 @@ public class MatchmakingServer
 
     public MatchmakingServer(int port, int playersPerRoom)
     {
-        PhotonPeer.RegisterType(typeof(RoomData), (byte)101, RoomData.Serialize, RoomData.Deserialize);
-        PhotonPeer.RegisterType(typeof(PlayerData), (byte)102, PlayerData.Serialize, PlayerData.Deserialize);
+        PhotonPeer.RegisterType(typeof(RoomData), 101, RoomData.Serialize, RoomData.Deserialize);
+        PhotonPeer.RegisterType(typeof(PlayerData), 102, PlayerData.Serialize, PlayerData.Deserialize);
         this.playersPerRoom = playersPerRoom;
         socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
         address = socket.Client.LocalEndPoint.ToString();
